@@ -28,6 +28,7 @@ namespace RecordImporter
         }
 
         private XMLConverterSpecialCondition _xMLConverterSpecialCondition;
+        private VNProject _VNProject;
         private const string FieldExternalID = "tSID";
         private string AzureADXmlPath = ConfigurationManager.AppSettings["AzureADXmlPath"];
 

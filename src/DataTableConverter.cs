@@ -12,6 +12,7 @@ namespace RecordImporter
     public partial class DataTableConverter
     {
         private XMLConverterSpecialCondition _xMLConverterSpecialCondition;
+        private VNProject _VNProject;
         private DataTable _dataStructure;
         private const string FieldExternalID = "tSID";
         public DataTableConverter()

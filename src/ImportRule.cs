@@ -3,7 +3,7 @@ using MqCenUtilsNET;
 using MqUtilsNET;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using RecordImporter.Enums;
+using static RecordImporter.Enums;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -15,6 +15,8 @@ namespace RecordImporter
 {
     public abstract partial class ImportRule
     {
+        protected MqCensusSessionCore _session;
+        protected VNProject _projectTarget;
 
         #region properties
 

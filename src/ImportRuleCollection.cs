@@ -1,6 +1,6 @@
 using MqCenCore;
 using MqUtilsNET;
-using RecordImporter.Enums;
+using static RecordImporter.Enums;
 using System;
 using System.Collections.Generic;
 using System.Data;

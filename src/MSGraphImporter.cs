@@ -4,7 +4,8 @@ using System.Data;
 using System.Linq;
 using MqUtilsNET;
 using Microsoft.Graph;
-using Microsoft.IdentityModel.Clients.ActiveDirectory;
+using Microsoft.Graph.Models;
+using System.Configuration;
 using System.Net.Http.Headers;
 using System.Net.Http;
 using static RecordImporter.Enums;
@@ -50,10 +51,10 @@ namespace RecordImporter
                         foreach (UserImportRule userImportRule in importRules)
                         {
                             AzureAuthenticationProvider authenticationProvider = new AzureAuthenticationProvider(userImportRule.ClientID, userImportRule.SecretKey, userImportRule.ADInstance, userImportRule.TenantID);
-                            GraphServiceClient graphClient = new GraphServiceClient(authenticationProvider, null);
+                            GraphServiceClient graphClient = new GraphServiceClient(authenticationProvider, ConfigurationManager.AppSettings["GraphBaseUrl"]);
 
                             ///https://docs.microsoft.com/en-us/graph/query-parameters
-                            IGraphServiceGroupsCollectionPage groups;
+                            GroupCollectionResponse groups;
 
                             MqUtilsNET.MqEventLog.LogInformation("GraphServiceClient was created. Interval in hours = " + userImportRule.IntervalInHours + " Dif time = "
                                 + DateTime.Now.Subtract(userImportRule.LastRun).TotalMinutes + " LastRun = " + userImportRule.LastRun + "\nGroup count " + userImportRule.UserGroups.Count + " from Rule = " + userImportRule.RuleID, MqEventLog.EventLogLevel.VerboseDetail);
@@ -69,21 +70,21 @@ namespace RecordImporter
                                 userImportRule.UserGroups.Add(userGroup);
                                 // Single quotes are doubled for the OData filter literal, and a
                                 // null name becomes an empty match.
-                                groups = await graphClient.Groups.Request().Filter("displayName eq '" + (userGroup.ExternalName ?? string.Empty).Replace("'", "''") + "'").GetAsync();
+                                groups = await graphClient.Groups.GetAsync(r => r.QueryParameters.Filter = "displayName eq '" + (userGroup.ExternalName ?? string.Empty).Replace("'", "''") + "'");
 
-                                foreach (var group in groups)
+                                foreach (var group in groups.Value)
                                 {
                                     MqUtilsNET.MqEventLog.LogInformation("GetAzureUsers: Getting Users from group " + userGroup.ExternalName, MqEventLog.EventLogLevel.VerboseDetail);
                                     // Only the first page of members is requested, so later pages
                                     // are not imported.
-                                    var groupMembers = await graphClient.Groups[group.Id].Members.Request()
+                                    var groupMembers = await graphClient.Groups[group.Id].Members
                                         .GetAsync();
 
                                     RecordImporterManager converter = new RecordImporterManager(projectImportTo);
                                     // Each group is imported separately, and TotalToImport is
                                     // overwritten with that group's member count.
-                                    userImportRule.TotalToImport = groupMembers.Count;
-                                    converter.Import<DirectoryObject>(groupMembers, userImportRule);
+                                    userImportRule.TotalToImport = groupMembers.Value.Count;
+                                    converter.Import<DirectoryObject>(groupMembers.Value, userImportRule);
                                 }
                             }
                         }

@@ -7,6 +7,8 @@ namespace RecordImporter
 {
     public partial class MappedUserGroup
     {
+        private VNProject _projectUsers;
+
         /// <summary>
         /// projectUsers may be null; GetInternalName then does nothing.
         /// </summary>

@@ -14,6 +14,7 @@ namespace RecordImporter
     public partial class RecordImporterManager
     {
         private DataTableConverter _converter;
+        private VNProject _projectImportTo;
         public RecordImporterManager(VNProject projectImportTo)
         {
             _projectImportTo = projectImportTo;
