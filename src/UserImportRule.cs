@@ -53,6 +53,7 @@ namespace RecordImporter
         /// </summary>
         public void ImportRecords(DataTable records)
         {
+            string groupValue = GetGroupValue();
             foreach (DataRow row in records.Rows)
             {
                 try
@@ -64,13 +65,13 @@ namespace RecordImporter
                     {
                         if (Synch == 1)
                         {
-                            _projectTarget.MqProject.Record.Update(values + ";" + GetGroupValue(), userID);
+                            _projectTarget.MqProject.Record.Update(values + ";" + groupValue, userID);
                             TotalSynchronized = TotalSynchronized + 1;
                         }
                     }
                     else if (AddNew == 1)
                     {
-                        _projectTarget.MqProject.Record.Insert(GetDefaultValues(row) + values + ";" + GetGroupValue());
+                        _projectTarget.MqProject.Record.Insert(GetDefaultValues(row) + values + ";" + groupValue);
                         TotalAdded = TotalAdded + 1;
                     }
                 }

@@ -23,7 +23,6 @@ namespace MqCenUtilsNET
         /// <summary>DateTime.MinValue for a null.</summary>
         public static DateTime IfNullDate(object value)
         {
-            if (value is DateTime date) return date;
             string text = IfNull(value);
             return text.Length == 0 ? DateTime.MinValue : DateTime.Parse(text, CultureInfo.CurrentCulture);
         }
