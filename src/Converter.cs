@@ -181,7 +181,7 @@ namespace RecordImporter
 
             if (((IList)value).Count > 0)
             {
-                object prueba = ((IEnumerable<object>)property.GetValue(obj)).FirstOrDefault();
+                object prueba = ((IEnumerable)property.GetValue(obj)).Cast<object>().FirstOrDefault();
 
                 if (TryCast(prueba, out valueString))
                 {

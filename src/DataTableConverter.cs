@@ -137,7 +137,7 @@ namespace RecordImporter
             if (((IList)value).Count > 0)
             {
                 // Keeps only the first element, and only when it is a string.
-                object locSelected = ((IEnumerable<object>)property.GetValue(obj)).FirstOrDefault();
+                object locSelected = ((IEnumerable)property.GetValue(obj)).Cast<object>().FirstOrDefault();
 
                 if (TryCast(locSelected, out valueString))
                 {

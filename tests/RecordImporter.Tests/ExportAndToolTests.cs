@@ -12,6 +12,7 @@ namespace RecordImporter.Tests
         {
             public string DeviceId { get; set; }
             public string AnnotatedLocation { get; set; }
+            public List<int> Ports { get; set; } = new List<int> { 1 };
         }
 
         private static readonly XNamespace Schema = "uuid:BDC6E3F0-6DA3-11d1-A2A3-00AA00C14882";

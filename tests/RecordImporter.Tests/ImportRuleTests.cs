@@ -11,6 +11,7 @@ namespace RecordImporter.Tests
             public string DisplayName { get; set; }
             public string Mail { get; set; }
             public string JobTitle { get; set; }
+            public List<int> Grades { get; set; } = new List<int> { 7 };
         }
 
         private static List<UserImportRule> LoadRules(TestCensus census)
