@@ -60,6 +60,7 @@ namespace RecordImporter
         public List<T> Load<T>(ImportRuleType type, RuleSourceType ruleSource, MqCensusSessionCore session) where T : ImportRule
         {
             List<T> items = new List<T>();
+            VNProject project = null;
 
             try
             {
@@ -67,7 +68,7 @@ namespace RecordImporter
 
                 string fieldsName = GetSelectFieldNamesForQuery();
 
-                var project = session.Projects.Get(VNProject.ProjTemplate.MC_EMPLOYEES);
+                project = session.Projects.Get(VNProject.ProjTemplate.MC_EMPLOYEES);
 
 
                 var rulesTable = project.Records.GetFieldsWhere(fieldsName, "nImportSrc=" + (int)ruleSource);
@@ -106,8 +107,6 @@ namespace RecordImporter
                     }
 
                 }
-                // Close is skipped when an exception is thrown earlier in the try block.
-                project.Close();
 
 
 
@@ -116,6 +115,11 @@ namespace RecordImporter
             catch (Exception exc)
             {
                 MqEventLog.LogError("GetRules" + exc);
+            }
+            finally
+            {
+                if (project != null)
+                    project.Close();
             }
             return items;
 
