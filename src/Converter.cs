@@ -79,10 +79,8 @@ namespace RecordImporter
                 
                 foreach (var item in sourceCollectionObjects)
                 {
-                    object obj = item;
-
                     recordset.AddNew(Type.Missing, Type.Missing);
-                    CopyValuesToRS(recordset, props, obj);
+                    CopyValuesToRS(recordset, props, item);
                     recordset.Update(Type.Missing, Type.Missing);
                 }
 
@@ -95,7 +93,7 @@ namespace RecordImporter
                 }
 
                 recordset.Save(filePath, PersistFormatEnum.adPersistXML);
-                MqEventLog.LogWarning("outputFileName:" + outputFileName.ToString());
+                MqEventLog.LogWarning("outputFileName:" + outputFileName);
             }
             catch (Exception ex)
             {
@@ -105,8 +103,6 @@ namespace RecordImporter
 
         private DataType GetValueType(object value)
         {
-            Type myObjectType = value.GetType();
-
             if (this.IsList(value))
                 return DataType.CollectionType;
             else
@@ -137,8 +133,6 @@ namespace RecordImporter
 
                     if (propertyValue != null)
                     {
-                        Type type = propertyValue.GetType();
-
                         switch (GetValueType(propertyValue))
                         {
                             case DataType.CollectionType:
@@ -151,7 +145,7 @@ namespace RecordImporter
                                 recordset.Fields[prop.Name].Value = ((DateTime)propertyValue).ToShortDateString();
                                 break;
                             case DataType.IntegerType:
-                                recordset.Fields[prop.Name].Value = (int)propertyValue;
+                                recordset.Fields[prop.Name].Value = propertyValue;
                                 break;
                             case DataType.StringType:
                                 recordset.Fields[prop.Name].Value = RemoveSpecialCharacters(propertyValue.ToString());

@@ -49,10 +49,9 @@ namespace RecordImporter
 
                 foreach (T item in sourceCollectionObjects)
                 {
-                    object obj = item;
                     DataRow newRow = _dataStructure.NewRow();
 
-                    DataRow_LoadPropertyValues(newRow, props, obj);
+                    DataRow_LoadPropertyValues(newRow, props, item);
 
                     _dataStructure.Rows.Add(newRow);
                 }
@@ -67,8 +66,6 @@ namespace RecordImporter
 
         private PropertyValueType GetValueType(object value)
         {
-            Type myObjectType = value.GetType();
-
             if (this.IsList(value))
                 return PropertyValueType.CollectionType;
             else
@@ -97,8 +94,6 @@ namespace RecordImporter
 
                     if (propertyValue != null)
                     {
-                        Type type = propertyValue.GetType();
-
                         switch (GetValueType(propertyValue))
                         {
                             case PropertyValueType.CollectionType:
@@ -111,7 +106,7 @@ namespace RecordImporter
                                 row[prop.Name] = ((DateTime)propertyValue).ToShortDateString(); 
                                 break;
                             case PropertyValueType.IntegerType:
-                                row[prop.Name] = (int)propertyValue;
+                                row[prop.Name] = propertyValue;
                                 break;
                             case PropertyValueType.StringType:
                                 row[prop.Name] = propertyValue.ToString();
@@ -171,8 +166,6 @@ namespace RecordImporter
         /// </summary>
         private PropertyInfo[] SetDataStructure(DataTable dataTable, PropertyInfo[] props)
         {
-            List<PropertyInfo> propTemp = new List<PropertyInfo>();
-
             DataColumn column = new DataColumn(FieldExternalID);
             column.DataType = typeof(string);
             dataTable.Columns.Add(column);

@@ -363,7 +363,6 @@ namespace RecordImporter
             try
             {
 
-                VNString mqval = new VNString();
                 Field mqfld;
 
                 int i = 0;
