@@ -175,13 +175,13 @@ namespace RecordImporter
 
             if (((IList)value).Count > 0)
             {
-                object prueba = ((IEnumerable)property.GetValue(obj)).Cast<object>().FirstOrDefault();
+                object firstElement = ((IEnumerable)property.GetValue(obj)).Cast<object>().FirstOrDefault();
 
-                if (TryCast(prueba, out valueString))
+                if (TryCast(firstElement, out valueString))
                 {
                     if (MqCenUtils.FieldExistsInRec(recordset, property.Name))
                     {
-                        recordset.Fields[property.Name].Value = prueba.ToString();
+                        recordset.Fields[property.Name].Value = firstElement.ToString();
                     }
                 }
             }

@@ -132,13 +132,13 @@ namespace RecordImporter
             if (((IList)value).Count > 0)
             {
                 // Keeps only the first element, and only when it is a string.
-                object locSelected = ((IEnumerable)property.GetValue(obj)).Cast<object>().FirstOrDefault();
+                object firstElement = ((IEnumerable)property.GetValue(obj)).Cast<object>().FirstOrDefault();
 
-                if (TryCast(locSelected, out valueString))
+                if (TryCast(firstElement, out valueString))
                 {
                     if (FieldExists(row, property.Name))
                     {
-                        row[property.Name] = locSelected.ToString();
+                        row[property.Name] = firstElement.ToString();
                     }
                 }
             }

@@ -399,7 +399,7 @@ namespace RecordImporter
         /// </summary>
         public void SetLastRunData()
         {
-            var stringBuilder = string.Empty;
+            var fieldValues = string.Empty;
 
             try
             {
@@ -413,19 +413,19 @@ namespace RecordImporter
                     if (fld != null)
                     {
                         // The timestamp uses the current culture's DateTime format.
-                        stringBuilder += fld.ID + "=" + DateTime.Now.ToString() + ";";
+                        fieldValues += fld.ID + "=" + DateTime.Now.ToString() + ";";
                         fld = null;
                     }
                     fld = project.Fields.GetField(RecordImporter.ImportRule.FLD_TOTAL_ADDED, VNDBUtils.TableRelationshipType.UnknownTableType);
                     if (fld != null)
                     {
-                        stringBuilder += fld.ID + "=" + TotalAdded + ";";
+                        fieldValues += fld.ID + "=" + TotalAdded + ";";
                         fld = null;
                     }
                     fld = project.Fields.GetField(RecordImporter.ImportRule.FLD_TOTAL_SYNCHRONIZED, VNDBUtils.TableRelationshipType.UnknownTableType);
                     if (fld != null)
                     {
-                        stringBuilder += fld.ID + "=" + TotalSynchronized + ";";
+                        fieldValues += fld.ID + "=" + TotalSynchronized + ";";
                         fld = null;
                     }
                     fld = project.Fields.GetField(RecordImporter.ImportRule.FLD_TOTAL_IMPORTED, VNDBUtils.TableRelationshipType.UnknownTableType);
@@ -434,7 +434,7 @@ namespace RecordImporter
                         // The imported total is recomputed as added plus synchronized, so the
                         // TotalImported property is not what gets saved.
                         var totalImported = TotalAdded + TotalSynchronized;
-                        stringBuilder += fld.ID + "=" + totalImported + ";";
+                        fieldValues += fld.ID + "=" + totalImported + ";";
                         fld = null;
                     }
                     fld = project.Fields.GetField(RecordImporter.ImportRule.FLD_ERRORS, VNDBUtils.TableRelationshipType.UnknownTableType);
@@ -442,18 +442,18 @@ namespace RecordImporter
                     // zero source records keeps the previous error count.
                     if (fld != null && TotalToImport > 0)
                     {
-                        stringBuilder += fld.ID + "=" + Errors + ";";
+                        fieldValues += fld.ID + "=" + Errors + ";";
 
                     }
 
 
-                    MqEventLog.LogInformation("ImportRule.SetLastRunData To save:\n" + stringBuilder, MqEventLog.EventLogLevel.Verbose);
+                    MqEventLog.LogInformation("ImportRule.SetLastRunData To save:\n" + fieldValues, MqEventLog.EventLogLevel.Verbose);
 
                     // If none of the statistic fields exist the string stays empty and no update
                     // is issued.
-                    if (!String.IsNullOrEmpty(stringBuilder))
+                    if (!String.IsNullOrEmpty(fieldValues))
                     {
-                        project.MqProject.Record.Update(stringBuilder, RuleID);
+                        project.MqProject.Record.Update(fieldValues, RuleID);
                     }
 
 

@@ -32,9 +32,9 @@ namespace XMLImporter
                     // tool as several arguments.
                     startInfo.Arguments = "/RuleID " + ruleID;
 
-                    using (Process exeProcess2 = Process.Start(startInfo))
+                    using (Process exeProcess = Process.Start(startInfo))
                     {
-                        exeProcess2.WaitForExit();
+                        exeProcess.WaitForExit();
                     }
                 });
             }
