@@ -223,7 +223,7 @@ namespace RecordImporter
         {
             MqEventLog.LogInformation("GetRuleType = " + idType, MqEventLog.EventLogLevel.Verbose);
 
-            if (idType == 1)
+            if (idType == (int)ImportRuleType.PeopleRecords)
             {
                 return ImportRuleType.PeopleRecords;
             }
