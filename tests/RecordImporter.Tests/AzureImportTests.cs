@@ -3,7 +3,7 @@ using Nito.AsyncEx;
 
 namespace RecordImporter.Tests
 {
-    /// <summary>Job 1: GetAzureUsers as its hosting service runs it, on the Graph stand-in.</summary>
+    /// <summary>GetAzureUsers as its hosting service runs it, on the Graph stand-in.</summary>
     public class AzureImportTests : IAsyncLifetime
     {
         private WebApplication _graph;

@@ -5,7 +5,7 @@ using static RecordImporter.Enums;
 
 namespace RecordImporter.Tests
 {
-    /// <summary>Jobs 4 and 5: the XML recordset export and the XML import tool.</summary>
+    /// <summary>The XML recordset export and the XML import tool.</summary>
     public class ExportAndToolTests
     {
         private class Chromebook

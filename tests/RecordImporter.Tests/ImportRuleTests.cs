@@ -2,7 +2,7 @@ using static RecordImporter.Enums;
 
 namespace RecordImporter.Tests
 {
-    /// <summary>Jobs 2 and 3: the rules in the census, and importing objects under one.</summary>
+    /// <summary>The rules in the census, and importing objects under one.</summary>
     public class ImportRuleTests
     {
         private class Person
